@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Converters;
 using G70xToolMP.Converters;
 using ISerialMAUI.Controls;
 using ISerialMP;

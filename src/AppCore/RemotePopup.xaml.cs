@@ -3,6 +3,7 @@ using CommunityToolkit.Maui.Views;
 using G70xSystem;
 using ISerialMP;
 using ISerialMP.RemotePort;
+using Device = ISerialMP.RemotePort.Device;
 using Microsoft.Maui.Controls.Shapes;
 using System;
 using System.Linq;

@@ -229,7 +229,7 @@ public partial class Soul2Control : ContentView
     {
         if(await Permissions.CheckStatusAsync<Permissions.StorageWrite>()==PermissionStatus.Granted)
         {
-            if(OperatingSystem.IsWindows() || OperatingSystem.IsIOSVersionAtLeast(14) || OperatingSystem.IsAndroid())
+            if(OperatingSystem.IsWindows() || OperatingSystem.IsIOSVersionAtLeast(14) || OperatingSystem.IsAndroid() || OperatingSystem.IsLinux())
             {
                 var j = JsonSerializer.Serialize(System,new JsonSerializerOptions { WriteIndented=true });
                 // Encoding.Default is UTF-8 on .NET Core and later, so the file is read back

@@ -1,0 +1,13 @@
+using CommunityToolkit.Maui;
+
+namespace G70xToolMP;
+
+public static class MauiProgram
+{
+	public static MauiApp CreateMauiApp()
+	{
+		var builder = MauiApp.CreateBuilder();
+		builder.UseMauiApp<App>().UseMauiCommunityToolkit();
+		return builder.Build();
+	}
+}

@@ -9,6 +9,9 @@ namespace G70xToolMP.Tests;
 /// <summary>The rules of the protocol and serial stand-ins that the app's jobs rest on.</summary>
 public class LibraryTests
 {
+	// A popup of an app that a host test ran may still hold the library's log.
+	public LibraryTests() => Util.LogHandler = null;
+
 	internal static Unit Play(string product, string name, params int[] off)
 	{
 		var unit = new Unit(0, product, name, off);

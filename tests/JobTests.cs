@@ -110,6 +110,22 @@ public class JobTests
 	}
 
 	[Fact]
+	public async Task ViewEndsWhenTheWindowLeavesOrTheUnitIsLost()
+	{
+		var unit = Play("SoulV2", "Soul Cabin");
+		using var app = new AppSession([unit]);
+		await app.Open("Soul Cabin");
+		await app.Until("Calibrate");
+		Assert.DoesNotContain("<<< busy >>>", await app.Do("pause"));
+		Assert.DoesNotContain("Calibrate", app.View);
+		await app.Do("resume");
+		await app.Open("Soul Cabin");
+		await app.Until("Calibrate");
+		unit.Stop();
+		await app.Until("<<< busy >>>");
+	}
+
+	[Fact]
 	public async Task DisplaySettingsKeyWriteAndReload()
 	{
 		var unit = Play("BTP7v1", "G709 Galley");

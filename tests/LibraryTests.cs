@@ -53,19 +53,6 @@ public class LibraryTests
 	}
 
 	[Fact]
-	public async Task LostUnitEndsTheConnection()
-	{
-		var unit = Play("SoulV2", "Soul Lost");
-		var sys = await Connect(unit);
-		var ended = new TaskCompletionSource<ConnectionState>();
-		sys.Port!.StateChanged += (s, state) => ended.TrySetResult(state);
-		sys.Start();
-		unit.Stop();
-		Assert.Equal(ConnectionState.Disconnected, await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-		Assert.False(await sys.GetVersion());
-	}
-
-	[Fact]
 	public async Task HidScannerFiltersByVidPidAndReportsSilence()
 	{
 		var ours = Play("BTP7v1", "BTP7 USB");

@@ -13,8 +13,8 @@ public static class AppX
 
 	public static INative ISerial { get; } = new INative();
 	public static SynchronizationContext? UIContext { get; private set; }
-	public static Page Page { get; private set; }
-	public static Window Window { get; set; }
+	public static Page Page { get; private set; } = null!;
+	public static Window Window { get; set; } = null!;
 	public static double Scale { get; set; } = 1;
 	public static Brush? DefaultBorderStroke { get; set; }
 	/// <summary>Set while a file dialog is open, when leaving the window must not drop the unit.</summary>

@@ -9,6 +9,7 @@ namespace CommunityToolkit.Maui
 {
 	public static class AppBuilderExtensions
 	{
+		/// <summary>The popups and the file saver here need no services of their own.</summary>
 		public static MauiAppBuilder UseMauiCommunityToolkit(this MauiAppBuilder builder) => builder;
 	}
 }

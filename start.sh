@@ -3,7 +3,7 @@
 # console host. A second start on the same machine finds the ports taken and uses the units there.
 set -e
 cd "$(dirname "$0")"
-dotnet build G70xToolMP.slnx -v q -nologo >/dev/null
+dotnet build G70xToolMP.slnx -v q -nologo -clp:ErrorsOnly
 unit() { dotnet stubs/G70xDevice/bin/Debug/net10.0/G70xDevice.dll "$@" >/dev/null 2>&1 & }
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 unit 5101 BTP7v1 "G709 Galley" serial=G709-0101 beacon

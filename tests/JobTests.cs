@@ -230,10 +230,7 @@ public class JobTests
 		await app.Until("Not a valid address port");
 		await app.Click("Cancel");
 
-		var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-		free.Start();
-		ushort port = (ushort)((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-		free.Stop();
+		ushort port = FreePort();
 		await app.Open("Soul Cabin");
 		await app.Act("entry \"remote-node.example\"", text: "127.0.0.1");
 		await app.Act("entry \"21000\"", text: port.ToString());

@@ -19,6 +19,15 @@ public class LibraryTests
 		return unit;
 	}
 
+	internal static ushort FreePort()
+	{
+		var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		ushort port = (ushort)((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
 	private static async Task<G70xSys> Connect(Unit unit)
 	{
 		var port = new UniversalDeviceRecord(IType.BLE, "127.0.0.1", (ushort)unit.Port, unit.Name).MakePort;
@@ -81,11 +90,7 @@ public class LibraryTests
 	[Fact]
 	public async Task RemoteNodeGivesUpWithoutDeviceNode()
 	{
-		var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-		listener.Start();
-		ushort port = (ushort)((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		var terminal = new Terminal(new ISerialMP.Socket.DeviceRecord("127.0.0.1", port, false, false)) { WaitTimeout = 300 };
+		var terminal = new Terminal(new ISerialMP.Socket.DeviceRecord("127.0.0.1", FreePort(), false, false)) { WaitTimeout = 300 };
 		var result = await terminal.Open();
 		Assert.False(result.Result);
 		Assert.Equal("No device node connected", result.String);

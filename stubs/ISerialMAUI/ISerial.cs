@@ -114,15 +114,14 @@ namespace ISerialMP
 			var buf = new byte[1];
 			while (true)
 			{
-				string text = pending.ToString();
-				int end = text.IndexOf('\n');
-				if (end >= 0)
-				{
-					pending.Remove(0, end + 1);
-					return text[..end].TrimEnd('\r');
-				}
 				if (await stream.ReadAsync(buf, cts.Token) == 0)
 					throw new IOException("The unit closed the connection");
+				if (buf[0] == '\n')
+				{
+					string line = pending.ToString().TrimEnd('\r');
+					pending.Clear();
+					return line;
+				}
 				pending.Append((char)buf[0]);
 			}
 		}

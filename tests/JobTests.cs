@@ -172,6 +172,8 @@ public class JobTests
 	{
 		string dir = Directory.CreateTempSubdirectory().FullName;
 		Environment.SetEnvironmentVariable("FILESAVER_DIR", dir);
+		// The invariant short date has slashes, which a file name can't hold.
+		System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
 		using var app = new AppSession([Play("SoulV2", "Soul Cabin")]);
 		await app.Open("Soul Cabin");
 		await app.Until("SN0001");

@@ -109,7 +109,10 @@ public partial class ConnectionPopup:Popup
 				// On success the port stays open and is now held by System; on any failure it is
 				// closed before the dismiss button appears.
 				if (success)
+				{
+					port.LogEvent -= Port_LogEvent;
 					Close();
+				}
 				else
 				{
 					await MainThread.InvokeOnMainThreadAsync(() => 
@@ -146,6 +149,7 @@ public partial class ConnectionPopup:Popup
     /// </summary>
     protected async void Close()
     {
+		Util.LogHandler = null;
 		//Close the Popup on the UIThread.
         await MainThread.InvokeOnMainThreadAsync(async () =>
 		{

@@ -38,6 +38,7 @@ public partial class RemotePopup : Popup
     private void CancelButton_Clicked(object sender, EventArgs e)
     {
         device?.Close();
+        Util.LogHandler = null;
         AppX.Page.ClosePopupAsync();
     }
 
@@ -157,6 +158,8 @@ public partial class RemotePopup : Popup
                 if (success)
                 {
                     Page owner = AppX.Page;
+                    port.LogEvent -= Device_LogEvent;
+                    Util.LogHandler = null;
 
                     // The page is captured before the hop so the close targets the page that
                     // showed this popup; on success the port stays open and is handed over through
@@ -305,6 +308,7 @@ public partial class RemotePopup : Popup
                 {
                     UniversalDeviceRecord remoteDevice = new UniversalDeviceRecord(new ISerialMP.Socket.DeviceRecord(ips[0].ToString(), portNumber, false, false));
 
+                    device?.Close();
                     device = new Device(remoteDevice, deviceRecord);
 
                     device.LogEvent += Device_LogEvent;

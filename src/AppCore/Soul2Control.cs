@@ -109,6 +109,7 @@ public partial class Soul2Control : ContentView
         backup.Item3 = s.C4PMode;
         alwaysonCheck.IsChecked = s.AlwaysOnDisplay;
         c4pModeCheck.IsChecked = s.C4PMode;
+        brSlider.Value = System.Brightness;
         setBrightnessUI(System.Brightness);
         brSlider.ValueChanged += BrSlider_ValueChanged;
         alwaysonCheck.CheckedChanged += AlwaysonCheck_CheckedChanged;
@@ -181,6 +182,7 @@ public partial class Soul2Control : ContentView
         backup.Item3=System.C4PMode;
         alwaysonCheck.IsChecked = System.AlwaysOnDisplay;
         c4pModeCheck.IsChecked = System.C4PMode;
+        brSlider.Value = System.Brightness;
         setBrightnessUI(System.Brightness);
         brSlider.ValueChanged += BrSlider_ValueChanged;
         alwaysonCheck.CheckedChanged += AlwaysonCheck_CheckedChanged;
@@ -208,8 +210,9 @@ public partial class Soul2Control : ContentView
         if(Path.GetExtension(file.FileName).Contains("s7x"))
         {
             try {
-                await file.OpenReadAsync();
-                var content = new StreamReader(await file.OpenReadAsync()).ReadToEnd();
+                using var stream = await file.OpenReadAsync();
+                using var reader = new StreamReader(stream);
+                var content = reader.ReadToEnd();
                 var p = JsonSerializer.Deserialize<G70xSystem.G70xSys>(content);
                 if(p is not null) loadAnotherSystem(p);
                 await AppX.Page.DisplayAlertAsync("","Preset Loaded","Ok");
@@ -237,8 +240,9 @@ public partial class Soul2Control : ContentView
                 using(var stream = new MemoryStream(global::System.Text.Encoding.Default.GetBytes(j)))
                 {
                     // The short date becomes the file name and follows the current culture, so its
-                    // format varies by locale.
-                    string now = DateTime.Now.ToShortDateString();
+                    // format varies by locale; characters a file name can't hold, such as '/',
+                    // become '-'.
+                    string now = string.Join("-", DateTime.Now.ToShortDateString().Split(Path.GetInvalidFileNameChars()));
                     try {
                         AppX.DialogIsOpen=true;
                         await FileSaver.Default.SaveAsync($"{now}.s7x", stream);

@@ -9,9 +9,6 @@ namespace CommunityToolkit.Maui.Storage
 		/// <summary>Writes the stream and gives the full path of the file.</summary>
 		public async Task<string> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
 		{
-			// A save dialog offers the name as a file name, so characters a path can't hold become '-'.
-			foreach (char c in Path.GetInvalidFileNameChars())
-				fileName = fileName.Replace(c, '-');
 			string path = Path.GetFullPath(Path.Combine(Environment.GetEnvironmentVariable("FILESAVER_DIR") ?? ".", fileName));
 			using (var file = File.Create(path))
 				await stream.CopyToAsync(file, cancellationToken);

@@ -210,8 +210,7 @@ public partial class Soul2Control : ContentView
         if(Path.GetExtension(file.FileName).Contains("s7x"))
         {
             try {
-                using var stream = await file.OpenReadAsync();
-                using var reader = new StreamReader(stream);
+                using var reader = new StreamReader(await file.OpenReadAsync());
                 var content = reader.ReadToEnd();
                 var p = JsonSerializer.Deserialize<G70xSystem.G70xSys>(content);
                 if(p is not null) loadAnotherSystem(p);

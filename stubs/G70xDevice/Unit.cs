@@ -62,7 +62,7 @@ public class Unit
 	{
 		listener.Stop();
 		lock (clients)
-			clients.ForEach(c => c.Dispose());
+			clients.ToList().ForEach(c => c.Dispose());
 	}
 
 	private async Task Serve(TcpClient client)
@@ -88,6 +88,11 @@ public class Unit
 				}
 			}
 			catch (IOException) { }
+			finally
+			{
+				lock (clients)
+					clients.Remove(client);
+			}
 		}
 	}
 
@@ -107,8 +112,11 @@ public class Unit
 	{
 		int seconds = (int)(DateTime.Now - started).TotalSeconds;
 		lock (gate)
-			return Enumerable.Range(0, 8).Select(i => (bool)settings["Tanks"]![i]!["Enabled"]! ? (i * 12 + seconds) % 101 : 0).ToArray();
+			return Enumerable.Range(0, 8).Select(i => IsOn(i) ? (i * 12 + seconds) % 101 : 0).ToArray();
 	}
+
+	/// <summary>Whether tank i (0 to 7) is on; callers hold gate.</summary>
+	private bool IsOn(int i) => (bool)settings["Tanks"]![i]!["Enabled"]!;
 
 	public string Answer(string request)
 	{
@@ -125,7 +133,7 @@ public class Unit
 				case "SET": return Set(parts.Length > 1 ? parts[1] : "");
 				case "LVL": return string.Join(' ', Levels());
 				case "CAL":
-					return (bool)settings["Tanks"]![7]!["Enabled"]! ? $"OK LPG calibrated at {Levels()[7]}%" : "ERR LPG tank is off";
+					return IsOn(7) ? $"OK LPG calibrated at {Levels()[7]}%" : "ERR LPG tank is off";
 				case "ADV": return $"{VidPid} {Convert.ToHexString(Advertisement())} {Name}";
 				default: return "ERR unknown request";
 			}
@@ -162,7 +170,7 @@ public class Unit
 		data[2] = (byte)((Beacon ? 0x80 : 0) | (UpdateAvailable ? 0x40 : 0));
 		int[] levels = Levels();
 		for (int i = 0; i < 8; i++)
-			data[3 + i] = (bool)settings["Tanks"]![i]!["Enabled"]! ? (byte)levels[i] : (byte)255;
+			data[3 + i] = IsOn(i) ? (byte)levels[i] : (byte)255;
 		return data;
 	}
 }

@@ -41,11 +41,11 @@ public partial class MainPage : ContentPage
 
 
        // The minor part is padded to two digits, so version 2.5 shows as "2.05".
-       string verStr1 = $"{AppInfo.Version.Major}.{AppInfo.Version.Minor:00}";
+       string verStr = $"{AppInfo.Version.Major}.{AppInfo.Version.Minor:00}";
        string build1 = AppInfo.Current.BuildString;
-       verLabel.Text = verStr1;
+       verLabel.Text = verStr;
 
-       versionStr = $"Version {verStr1}{Environment.NewLine}Build {build1}";
+       versionStr = $"Version {verStr}{Environment.NewLine}Build {build1}";
 
         
 
@@ -141,13 +141,13 @@ public partial class MainPage : ContentPage
         else
         {
             // Remote mode requires a record. Local mode ignores a null one.
-            RemotePopup remote = new RemotePopup(e ?? throw new ArgumentNullException("Null Record"));
+            RemotePopup remotePopup = new RemotePopup(e ?? throw new ArgumentNullException("Null Record"));
             await devicePicker.Stop();
-            await remote.Open();
+            await remotePopup.Open();
 
-            if (remote.System != null)
+            if (remotePopup.System != null)
             {
-                sys = remote.System;
+                sys = remotePopup.System;
 
                 sView = new SoulV2View(new Soul2Control(sys, e));
                 sView.ConnectionChanged += SystemView_ConnectionChanged;
@@ -266,7 +266,7 @@ public partial class MainPage : ContentPage
             status = await Permissions.RequestAsync<Permissions.StorageWrite>();
     }
 
-    private async void logoTaped(object? sender, TappedEventArgs e)
+    private async void logoTapped(object? sender, TappedEventArgs e)
     {
         await this.DisplayAlertAsync("SeeLeveL Launch", versionStr, "OK");
     }

@@ -26,15 +26,15 @@ public partial class ConnectionPopup:Popup
 	}
     private void ConnectionPopup_Loaded(object? sender, EventArgs e)
     {
-        var temp = DeviceInfo.Current;
-		if (temp.Platform== DevicePlatform.WinUI)
+        var deviceInfo = DeviceInfo.Current;
+		if (deviceInfo.Platform== DevicePlatform.WinUI)
 		{
 			HeightRequest = 400;
 			WidthRequest= 300;
 		}
 		else 
 		{
-			if (temp.Idiom== DeviceIdiom.Tablet)
+			if (deviceInfo.Idiom== DeviceIdiom.Tablet)
 			{
 				HeightRequest = 400;
 				WidthRequest= 300;

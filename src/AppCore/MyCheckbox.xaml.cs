@@ -6,7 +6,7 @@ public partial class MyCheckbox : ContentView
 	/// <summary>
 	/// Forwards to the label, so reading it returns the label's current text.
 	/// </summary>
-	public string xText { get => label.Text; set => label.Text = value; }
+	public string Text { get => label.Text; set => label.Text = value; }
 	public CheckBox Checkbox { get => checkbox; set => checkbox = value; }
 
 	public MyCheckbox()

@@ -23,10 +23,10 @@ public partial class Soul2Control : ContentView
 
     private static readonly string android_file_type = "text/plain";
     private static readonly string ios_file_type = "com.pelralio.s7x";
-    private static readonly string winui_file_tye = ".s7x";
+    private static readonly string winui_file_type = ".s7x";
     private static readonly FilePickerFileType customFileType = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
     {
-        { DevicePlatform.WinUI, new[]{ winui_file_tye } },
+        { DevicePlatform.WinUI, new[]{ winui_file_type } },
         { DevicePlatform.Android, new[]{ android_file_type } },
         { DevicePlatform.iOS, new[]{ ios_file_type } },
     });
@@ -348,7 +348,7 @@ public partial class Soul2Control : ContentView
         }
     }
 
-    private void closeButtonClickedX(object sender, EventArgs e)
+    private void closeButtonClicked(object sender, EventArgs e)
     {
         System.Stop();
     }

@@ -16,7 +16,7 @@ public class MAUISynchronizationContext:SynchronizationContext
             // Runs the callback on the MAUI main thread.
             await MainThread.InvokeOnMainThreadAsync(() => runnable(state));
         }
-        catch (Exception ex)
+        catch (Exception)
         {
                 
         }

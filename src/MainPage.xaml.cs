@@ -21,7 +21,6 @@ public partial class MainPage : ContentPage
         // The same context is handed to ISerial and AppX before InitializeComponent, so both post
         // their work to one UI context from the start.
         MAUISynchronizationContext mSync = new MAUISynchronizationContext();
-        var build = AppInfo.Current.Version;
         ISerial.UIContext = mSync;
         AppX.SetUIContext(mSync);
         AppX.SetPage(this);
@@ -36,16 +35,13 @@ public partial class MainPage : ContentPage
         devicePicker.DeviceSelected += DevicePicker_DeviceSelected;
         devicePicker.DeviceUpdateSelected += DevicePicker_DeviceUpdateSelected;
         
-       var appName = AppInfo.Current.Name;
-       var packageName = AppInfo.Current.PackageName;
 
 
        // The minor part is padded to two digits, so version 2.5 shows as "2.05".
        string verStr = $"{AppInfo.Version.Major}.{AppInfo.Version.Minor:00}";
-       string build1 = AppInfo.Current.BuildString;
        verLabel.Text = verStr;
 
-       versionStr = $"Version {verStr}{Environment.NewLine}Build {build1}";
+       versionStr = $"Version {verStr}{Environment.NewLine}Build {AppInfo.Current.BuildString}";
 
         
 

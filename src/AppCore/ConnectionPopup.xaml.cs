@@ -45,7 +45,6 @@ public partial class ConnectionPopup:Popup
                 // Platform pixels divided by density give device-independent units, as
                 // HeightRequest expects; e.g. 2400 px at density 3 gives 800, so the height
                 // becomes 640.
-                var w = display_info.Width / display_info.Density;
                 var h = display_info.Height / display_info.Density;
                 HeightRequest = h*0.8f;
                 WidthRequest = 300;

@@ -189,9 +189,9 @@ namespace G70xToolMP.AppCore {
         /// </summary>
         protected bool isItSelected(UniversalDeviceRecord r) {
             bool isIt = false;
-            if(r is NativeBLE.DeviceRecord) {
-                if((r as NativeBLE.DeviceRecord)?.ManufacturerData.Count > 2) {
-                    isIt = Convert.ToBoolean((r as NativeBLE.DeviceRecord)?.ManufacturerData.ToArray()[2] & 0x80);
+            if(r is NativeBLE.DeviceRecord record) {
+                if(record.ManufacturerData.Count > 2) {
+                    isIt = Convert.ToBoolean(record.ManufacturerData.ToArray()[2] & 0x80);
                     return isIt;
                 }
             }

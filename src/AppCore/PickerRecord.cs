@@ -59,7 +59,7 @@ namespace G70xToolMP.AppCore
 		protected void checkForBeacon(UniversalDeviceRecord r)
 		{
 			// Only BLE records carry broadcast data; other port types leave the flags unchanged.
-			if (r as ISerialMP.Interop.NativeBLE.DeviceRecord is ISerialMP.Interop.NativeBLE.DeviceRecord record)
+			if (r is ISerialMP.Interop.NativeBLE.DeviceRecord record)
 			{
 				byte[] data = record.ManufacturerData.ToArray();
 				try
@@ -82,8 +82,7 @@ namespace G70xToolMP.AppCore
 							// Tank state is 8 more bytes, one byte for each tank.
 							for (int i = 0; i < 8; i++)
 							{
-								int ss = data[i + 3];
-								ts.Add(ss);
+								ts.Add(data[i + 3]);
 							}
 
 							TankState = ts;

@@ -335,9 +335,7 @@ public partial class RemotePopup : Popup
     {
         // Leading and trailing CR/LF are stripped because writeLogLine appends its own newline;
         // without this, events ending in a newline would leave blank lines.
-        string txt = e.Trim(Environment.NewLine.ToArray());
-
-        writeLogLine(txt);
+        writeLogLine(e.Trim(Environment.NewLine.ToArray()));
         
     }
 

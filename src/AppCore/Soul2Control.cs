@@ -83,7 +83,6 @@ public partial class Soul2Control : ContentView
         // value before fillUI takes a fresh backup from System.
         System.Brightness=(byte)backup.Item1;
         fillUI();
-        brSlider.Value = System.Brightness;
         checkIfDisplayModified();
     }
 
